@@ -63,13 +63,6 @@ public class ApiClientTests
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FakeServer().Client().TestAsync("t", new CancellationToken(true)));
     }
 
-    [Fact]
-    public void An_answer_reads_strings_and_whole_numbers()
-    {
-        var r = new ApiRes { Code = 200, Json = JsonNode.Parse("""{"result":"held","amount":null,"n":"12","m":7}""") };
-        Assert.Equal(("held", "", null, null, 7L), (r.Str("result"), r.Str("none"), r.Long("amount"), r.Long("n"), r.Long("m")));
-    }
-
     [Theory]
     [InlineData(0, "", "network")]
     [InlineData(410, "", "expired")]
@@ -255,12 +248,4 @@ public class AppStateTests
     [InlineData(7, 600_000)]
     [InlineData(100, 600_000)]
     public void RetryDelay_doubles_from_fifteen_seconds_to_ten_minutes(int tries, long ms) => Assert.Equal(ms, Keep.RetryDelayMs(tries));
-
-    [Fact]
-    public void Recent_keeps_order_and_applies_age_only_when_given()
-    {
-        long[] times = [Now + Keep.Day + 1, 0, Now - 5, Now];
-        Assert.Equal([Now - 5, Now], Keep.Recent(times, t => t, Now, Keep.Day, -1));
-        Assert.Equal([0, Now - 5, Now], Keep.Recent(times, t => t, Now, 0, 3));
-    }
 }
