@@ -96,8 +96,9 @@ public sealed class BackgroundEngine : IProcessorContext {
                 _retryAt.Remove(e.Id);
                 State.LastSentAt = now;
                 var amount = res.Long("amount") ?? -1;
-                State.LogAdd(new LogEntry { At = now, App = e.App, Title = e.Title, Text = e.Text, Result = res.Str("result"), Amount = amount }, now);
-                TrayContext.Current?.ShowBalloon(e.App + " 알림을 보냈습니다" + (amount >= 0 ? $" — {amount:N0}원 " : " ") + MainForm.ResultText(res.Str("result")));
+                var result = res.Str("result");
+                State.LogAdd(new LogEntry { At = now, App = e.App, Title = e.Title, Text = e.Text, Result = result, Amount = amount }, now);
+                TrayContext.Current?.ShowBalloon(e.App + " 알림을 보냈습니다" + (amount >= 0 ? $" — {amount:N0}원 " : " ") + MainForm.ResultText(result));
             } else {
                 e.Tries++;
                 State.LastError = Describe("notify", res);
@@ -147,6 +148,7 @@ public sealed class BackgroundEngine : IProcessorContext {
         State.Handle = "";
         State.DisplayName = "";
         State.Queue.Clear();
+        _retryAt.Clear();
         Save();
         return true;
     }
