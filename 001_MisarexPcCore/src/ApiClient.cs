@@ -81,8 +81,8 @@ public sealed class ApiClient
     /// <summary>통신 실패는 예외 대신 Code 0. 취소는 호출자에게 그대로 던진다.</summary>
     private async Task<ApiRes> PostAsync(string path, string? token, JsonObject body, CancellationToken ct)
     {
-        // Every exception except cancellation becomes Code 0, including one thrown while reading
-        // the body.
+        // Every exception except the caller's cancellation becomes Code 0, including the client's
+        // timeout and one thrown while reading the body.
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, _server + ApiBase + path)
@@ -102,7 +102,7 @@ public sealed class ApiClient
             if (text.Length > 0) { try { json = JsonNode.Parse(text); } catch { /* JSON 아님 */ } }
             return new ApiRes { Code = (int)res.StatusCode, Json = json };
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (HttpRequestException) { return new ApiRes { Code = 0 }; }
         catch (Exception) { return new ApiRes { Code = 0 }; }
     }

@@ -58,6 +58,8 @@ public class ApiClientTests
     public async Task Transport_failures_are_code_0_other_bodies_keep_their_status_and_cancellation_throws()
     {
         Assert.True((await new FakeServer(_ => throw new HttpRequestException("down")).Client().TestAsync("t")).Network);
+        // HttpClient's own timeout surfaces as a cancellation while the caller's token is not cancelled.
+        Assert.True((await new FakeServer(_ => throw new TaskCanceledException()).Client().TestAsync("t")).Network);
         var html = await new FakeServer(502, "<html>").Client().TestAsync("t");
         Assert.Equal((502, false, null), (html.Code, html.Ok, html.Json));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FakeServer().Client().TestAsync("t", new CancellationToken(true)));
