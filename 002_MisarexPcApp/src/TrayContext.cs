@@ -18,7 +18,8 @@ public sealed class TrayContext : ApplicationContext {
         _tray.ContextMenuStrip = menu;
         _tray.DoubleClick += (_, _) => ShowForm();
         // onShow runs on the listener thread, so ShowForm is marshalled to the UI thread with
-        // BeginInvoke.
+        // BeginInvoke, which needs the form's handle even while it was never shown (--tray).
+        _ = _form.Handle;
         SingleInstance.Listen(() => { try { _form.BeginInvoke(new Action(ShowForm)); } catch { /* ignore */ } }, _cts.Token);
         if (showNow) ShowForm();
     }

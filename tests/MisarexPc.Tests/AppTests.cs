@@ -184,14 +184,13 @@ public class AppTests
     }
 
     [Fact]
-    public void A_second_launch_pokes_the_listening_instance()
+    public void A_second_launch_opens_the_window_of_an_instance_started_in_the_tray()
     {
-        using var shown = new ManualResetEventSlim();
-        using var cts = new CancellationTokenSource();
-        SingleInstance.Listen(shown.Set, cts.Token);
+        using var form = new MainForm(Engine(new FakeServer()));
+        using var tray = new TrayContext(form);
         SingleInstance.PokeExisting();
-        Assert.True(shown.Wait(5000));
-        cts.Cancel();
+        for (var i = 0; i < 100 && !form.Visible; i++) { Thread.Sleep(50); Application.DoEvents(); }
+        Assert.True(form.Visible);
     }
 
     [Fact]
