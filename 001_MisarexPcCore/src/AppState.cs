@@ -88,7 +88,7 @@ public sealed class AppState
         // An age of 0 means no age limit, so only the count cap of 30 applies.
         Log = Keep.Recent(Log, x => x.At, now, 0, Keep.LogMax);
         foreach (var l in Log)   // 24시간 지난 본문은 지운다 — 로그는 확인용이지 보관함이 아니다
-            if (now - l.At > Keep.Day) { l.Title = ""; l.Text = ""; }
+            if (now - l.At > Keep.LogTextDropMs) { l.Title = ""; l.Text = ""; }
     }
 
     public bool NoteApp(string pkg, string name, long at)
