@@ -26,8 +26,7 @@ public static class Screenshot {
             s.Log.Add(new LogEntry { At = now - 120000, App = "카카오뱅크", Result = "held", Amount = 5000 });
             File.WriteAllText(sample, s.ToJson());
 
-            var http = new HttpClient();
-            using var form = new MainForm(new BackgroundEngine(sample, new ApiClient(http, "https://example.invalid", "0"), new FakeSource()));
+            using var form = new MainForm(new BackgroundEngine(sample, new ApiClient(new HttpClient(), "https://example.invalid", "0"), new FakeSource()));
             try {
                 form.StartPosition = FormStartPosition.Manual;
                 form.Location = new System.Drawing.Point(-2200, -2200); // 화면 밖 = 깜빡임 없이 캡처
