@@ -221,7 +221,7 @@ public class AppStateTests
     public void LogAdd_keeps_thirty_and_blanks_bodies_older_than_a_day()
     {
         var s = new AppState();
-        s.LogAdd(new LogEntry { At = Now - Keep.Day - 1, Title = "t", Text = "x" }, Now);
+        s.LogAdd(new LogEntry { At = Now - Keep.LogTextDropMs - 1, Title = "t", Text = "x" }, Now);
         Assert.Equal(("", ""), (s.Log[0].Title, s.Log[0].Text));
         for (var i = 0; i < 30; i++) s.LogAdd(new LogEntry { At = Now, Title = "n" + i }, Now);
         Assert.Equal(30, s.Log.Count);
